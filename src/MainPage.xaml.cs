@@ -754,7 +754,7 @@ namespace Sand
             {
                 // Check to see whether the bomb is under the water
                 // And the bomb is within the level.                
-                if (x <= 0 || x >= (_level.PathFindingMap.Width - 2) * 2 || y >= (_level.PathFindingMap.Height - 2) * 2 || y <= 1)
+                if (x <= 1 || x >= (_level.PathFindingMap.Width - 2) * 2 || y >= (_level.PathFindingMap.Height - 2) * 2 || y <= 1)
                 {
                     return false;
                 }

@@ -82,7 +82,7 @@ namespace Sand.Components
         /// Gets or sets the visibility.
         /// </summary>
         /// <value>The visibility.</value>
-        public Visibility Visibility { get { return Image.Visibility; } set { Image.Visibility = value; } }
+        public Visibility Visibility { get { return Preview.Visibility; } set { Preview.Visibility = value; } }
 
         /// <summary>
         /// Gets or sets the type.
@@ -310,7 +310,7 @@ namespace Sand.Components
             img.Source = _imageBitmap;
             img.Stretch = Stretch.None;
 
-            Preview.Background = Application.Current.Resources["RangerBorderGreen]"] as Brush;
+            Preview.Background = Application.Current.Resources["RangerBorderGreen"] as Brush;
 
             Preview.Children.Add(img);
             

@@ -472,6 +472,14 @@ namespace System.Windows.Threading
             }
         }
 
+        internal void Clear()
+        {
+            lock (_queue)
+            {
+                _queue.Clear();
+            }
+        }
+
         internal void RunQueued()
         {
             Action[] work;

@@ -36,6 +36,7 @@ namespace Silverlight
         public static Application Start(Func<Application> create, IDictionary<string, string> initParams)
         {
             Storyboard.Reset();
+            Deployment.Current.Dispatcher.Clear();
             IsolatedStorageSettings.Load(StorageFile);
             Application app = create();
             Guard(delegate { app.RaiseStartup(initParams); });
