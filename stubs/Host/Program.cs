@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Liquid;
 using Silverlight;
@@ -147,6 +148,11 @@ namespace Host
             if (e is Dialog) text += " title=\"" + ((Dialog)e).Title + "\" open=" + ((Dialog)e).IsOpen;
             if (e is MediaElement) text += " volume=" + ((MediaElement)e).Volume.ToString("0.##", CultureInfo.InvariantCulture) + " playing=" + (((MediaElement)e).CurrentState == MediaElementState.Playing);
             if (e is Control) text += " enabled=" + ((Control)e).IsEnabled;
+            if (e is Panel && ((Panel)e).Background is SolidColorBrush)
+            {
+                Color c = ((SolidColorBrush)((Panel)e).Background).Color;
+                text += " background=#" + c.A.ToString("X2") + c.R.ToString("X2") + c.G.ToString("X2") + c.B.ToString("X2");
+            }
             return text;
         }
 
