@@ -47,11 +47,19 @@ namespace Sand.Tests
         }
 
         [Fact]
-        public void DemoLogosFadeOutAndComeBack()
+        public void DemoLogosAndEmptiedPipesFadeOutAndComeBack()
         {
             MainPage page = Game.Start();
             Image logo = page.Find<Image>("LogoTopImage");
+            Canvas demo = page.Find<Canvas>("DemoContainer");
+            Game.FramesUntil(() => demo.Children.Count == 1, 10);
+            // The demo's overlay holds the images of its three pipes.
+            Canvas pipes = (Canvas)((Canvas)demo.Children[0]).Children[3];
+            UIElement first = pipes.Children[0];
 
+            Game.FramesUntil(() => first.Opacity < 0.5, 1000);
+            Game.FramesUntil(() => !pipes.Children.Contains(first), 60);
+            Assert.Equal(3, pipes.Children.Count);
             Game.FramesUntil(() => logo.Opacity <= 0, 1500);
             Game.FramesUntil(() => logo.Opacity >= 1, 300);
         }
