@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -216,6 +217,12 @@ namespace Host
             if (e is Panel) return ((Panel)e).Children;
             if (e is Border && ((Border)e).Child != null) return new[] { ((Border)e).Child };
             if (e is ContentControl && ((ContentControl)e).Content is UIElement) return new[] { (UIElement)((ContentControl)e).Content };
+            if (e is UserControl)
+            {
+                // A user control's content is not public; the plug-in sees it all the same.
+                object content = typeof(UserControl).GetProperty("Content", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e);
+                if (content != null) return new[] { (UIElement)content };
+            }
             return new UIElement[0];
         }
 
