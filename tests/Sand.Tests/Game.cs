@@ -63,6 +63,22 @@ namespace Sand.Tests
             Assert.True(condition(), "condition not reached in " + max + " frames");
         }
 
+        /// <summary>From the front page, as a player: start, choose the level, wait for its dialog.</summary>
+        public static Liquid.Dialog OpenLevel(MainPage page, int levelNo)
+        {
+            Plugin.Click(page.Find<System.Windows.Controls.Button>("startGame"));
+            Frames(40);
+            Plugin.Click(page.Find<System.Windows.Controls.Button>("LevelSelect_" + levelNo));
+            Liquid.Dialog preGame = page.Find<Liquid.Dialog>("preGameDialog");
+            FramesUntil(() => preGame.IsOpen, 100);
+            return preGame;
+        }
+
+        public static void Choose(Liquid.Dialog dialog, string tag)
+        {
+            Plugin.Click(dialog.Buttons.Single(b => (string)b.Tag == tag));
+        }
+
         public static T Find<T>(this MainPage page, string name)
         {
             return (T)page.FindName(name);

@@ -49,12 +49,7 @@ namespace Sand.Tests
 
         private static int EndLevelOneEarly(MainPage page)
         {
-            Plugin.Click(page.Find<Button>("startGame"));
-            Game.Frames(40);
-            Plugin.Click(page.Find<Button>("LevelSelect_1"));
-            Dialog preGame = page.Find<Dialog>("preGameDialog");
-            Game.FramesUntil(() => preGame.IsOpen, 100);
-            Plugin.Click(preGame.Buttons.Single(b => (string)b.Tag == "ok"));
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             Plugin.Click(page.Find<Button>("beginNow"));
             Game.Frames(1);
             Plugin.Click(page.Find<Button>("endNow"));
@@ -106,7 +101,7 @@ namespace Sand.Tests
             Assert.Equal("alice", ((TextBlock)Rows(page).Children[1]).Text);
             Assert.Equal(new[] { "alice " + score }, Totals());
 
-            Plugin.Click(page.Find<Dialog>("levelFailedDialog").Buttons.Single(b => (string)b.Tag == "retry"));
+            Game.Choose(page.Find<Dialog>("levelFailedDialog"), "retry");
             Assert.Equal(score.ToString().PadLeft(6, '0'), page.Find<TextBlock>("userBestScore").Text);
             Assert.Equal(score.ToString().PadLeft(6, '0') + " by alice", page.Find<TextBlock>("alltimeBestScore").Text);
 

@@ -12,21 +12,6 @@ namespace Sand.Tests
 {
     public class LevelJobsTests
     {
-        private static Dialog OpenLevel(MainPage page, int levelNo)
-        {
-            Plugin.Click(page.Find<Button>("startGame"));
-            Game.Frames(40);
-            Plugin.Click(page.Find<Button>("LevelSelect_" + levelNo));
-            Dialog preGame = page.Find<Dialog>("preGameDialog");
-            Game.FramesUntil(() => preGame.IsOpen, 100);
-            return preGame;
-        }
-
-        private static void Choose(Dialog dialog, string tag)
-        {
-            Plugin.Click(dialog.Buttons.Single(b => (string)b.Tag == tag));
-        }
-
         private static Level LevelOf(MainPage page)
         {
             return (Level)page.Find<Canvas>("LevelContainer").Children[0];
@@ -73,7 +58,7 @@ namespace Sand.Tests
             Plugin.Click(page.Find<Button>("LevelSelect_16"));
             Assert.Equal(Visibility.Collapsed, levelSelect.Visibility);
 
-            Dialog preGame = OpenLevel(page, 1);
+            Dialog preGame = Game.OpenLevel(page, 1);
             Assert.Equal("Level 1", preGame.Title);
         }
 
@@ -81,19 +66,19 @@ namespace Sand.Tests
         public void PreGameDialogShowsBestScoresStartsAndQuits()
         {
             MainPage page = Game.Start();
-            Dialog preGame = OpenLevel(page, 1);
+            Dialog preGame = Game.OpenLevel(page, 1);
             Assert.Equal("Level 1", preGame.Title);
             Assert.Equal("000000", Text(page, "userBestScore"));
             Assert.Equal("000000 by alex", Text(page, "alltimeBestScore"));
             Assert.True(Common.DisableInteraction);
 
-            Choose(preGame, "ok");
+            Game.Choose(preGame, "ok");
             Assert.False(Common.DisableInteraction);
 
             Plugin.Click(page.Find<Button>("menu"));
             Plugin.Click(page.Find<Button>("restartGame"));
             Assert.True(preGame.IsOpen);
-            Choose(preGame, "quit");
+            Game.Choose(preGame, "quit");
             Game.Frames(40);
             Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
             Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
@@ -103,7 +88,7 @@ namespace Sand.Tests
         public void CountdownRunsUntilBeginNowWhichGivesTheEarlyStartBonus()
         {
             MainPage page = Game.Start();
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             Game.Frames(10);
             string countdown = Text(page, "ElementStartTime");
             Game.Frames(60);
@@ -125,7 +110,7 @@ namespace Sand.Tests
         public void SandPoursFromTheEmittersOnceTheLevelStarts()
         {
             MainPage page = Game.Start();
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             int[] sand = ((WriteableBitmap)((Image)LevelOf(page).Children[2]).Source).Pixels;
             Game.Frames(30);
             Assert.DoesNotContain(sand, p => p != 0);
@@ -141,7 +126,7 @@ namespace Sand.Tests
         public void SettledSandFailsTheLevelWithRetryAndQuit()
         {
             MainPage page = Game.Start();
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             Plugin.Click(page.Find<Button>("beginNow"));
             Dialog failed = page.Find<Dialog>("levelFailedDialog");
 
@@ -151,11 +136,11 @@ namespace Sand.Tests
             Assert.Equal("You failed, you needed 10000 units or more.", Text(page, "levelFailedTextLine1"));
             Assert.Equal("0 (0%) Units", Text(page, "levelFailedTextLine2"));
             Assert.True(LevelOf(page).LevelTimer > 0);
-            Choose(failed, "retry");
+            Game.Choose(failed, "retry");
             Assert.True(page.Find<Dialog>("preGameDialog").IsOpen);
             Assert.Equal(0, LevelOf(page).ReleasedSand);
 
-            Choose(page.Find<Dialog>("preGameDialog"), "quit");
+            Game.Choose(page.Find<Dialog>("preGameDialog"), "quit");
             Game.Frames(40);
             Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
             Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
@@ -165,7 +150,7 @@ namespace Sand.Tests
         public void LevelTimerCountsDownUntilEndNowWhichGivesTheEarlyFinishBonus()
         {
             MainPage page = Game.Start();
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             Plugin.Click(page.Find<Button>("beginNow"));
             Game.Frames(61);
             Assert.Equal("59.00", Text(page, "ElementEndTime"));
@@ -184,7 +169,7 @@ namespace Sand.Tests
             string storage = Path.GetTempFileName();
             File.Delete(storage);
             MainPage page = Game.Start(null, storage);
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             PlacePot(page, 0xFF808080);
             Plugin.Click(page.Find<Button>("beginNow"));
             Dialog complete = page.Find<Dialog>("levelCompleteDialog");
@@ -206,7 +191,7 @@ namespace Sand.Tests
             Assert.Equal(new[] { "retry", "ok" }, complete.Buttons.Select(b => (string)b.Tag));
             Assert.Equal("NEXT LEVEL", ((TextBlock)complete.Buttons[1].Content).Text);
 
-            Choose(complete, "ok");
+            Game.Choose(complete, "ok");
             Assert.Equal("Level 2", page.Find<Dialog>("preGameDialog").Title);
             Assert.Equal(score, Common.TotalScore);
 
@@ -222,7 +207,7 @@ namespace Sand.Tests
             string storage = Path.GetTempFileName();
             File.WriteAllText(storage, "{\"LevelSelect_14\":true}");
             MainPage page = Game.Start(null, storage);
-            Choose(OpenLevel(page, 15), "ok");
+            Game.Choose(Game.OpenLevel(page, 15), "ok");
             PlacePot(page, 0xFF202020);
             Plugin.Click(page.Find<Button>("beginNow"));
             // Bombs are left, so the level ends only by its timer or "end now".
@@ -232,14 +217,14 @@ namespace Sand.Tests
             Game.FramesUntil(() => complete.IsOpen, 5);
             Assert.Equal("GAME COMPLETE", ((TextBlock)complete.Buttons[1].Content).Text);
 
-            Choose(complete, "ok");
+            Game.Choose(complete, "ok");
 
             Dialog gameComplete = page.Find<Dialog>("gameCompleteDialog");
             Assert.True(gameComplete.IsOpen);
             Assert.Equal(Common.TotalScore.ToString().PadLeft(8, '0'), Text(page, "gameCompleteTextLine2"));
             Assert.True(Common.TotalScore > 0);
             Assert.Equal("Please login to save your scores.", Text(page, "gameCompleteTextLine3"));
-            Choose(gameComplete, "ok");
+            Game.Choose(gameComplete, "ok");
             Game.Frames(40);
             Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
             Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
@@ -254,7 +239,7 @@ namespace Sand.Tests
             Game.Frames(2);
             Assert.Equal(MediaElementState.Playing, front.CurrentState);
 
-            Choose(OpenLevel(page, 1), "ok");
+            Game.Choose(Game.OpenLevel(page, 1), "ok");
             Assert.InRange(music.Volume, 0.2, 0.4);
             Assert.InRange(front.Volume, 0.1, 0.3);
             Game.Frames(30);
@@ -270,7 +255,7 @@ namespace Sand.Tests
             Game.Frames(60);
             Assert.Equal(MediaElementState.Stopped, music.CurrentState);
 
-            Choose(page.Find<Dialog>("levelFailedDialog"), "quit");
+            Game.Choose(page.Find<Dialog>("levelFailedDialog"), "quit");
             Game.Frames(1);
             Assert.Equal(MediaElementState.Playing, front.CurrentState);
             Assert.Equal(0.5, front.Volume, 3);

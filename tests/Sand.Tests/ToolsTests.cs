@@ -35,12 +35,7 @@ namespace Sand.Tests
         {
             File.WriteAllText(_storage, "{\"LevelSelect_" + (levelNo - 1) + "\":true}");
             MainPage page = Game.Start(null, _storage);
-            Plugin.Click(page.Find<Button>("startGame"));
-            Game.Frames(40);
-            Plugin.Click(page.Find<Button>("LevelSelect_" + levelNo));
-            Dialog dialog = page.Find<Dialog>("preGameDialog");
-            Game.FramesUntil(() => dialog.IsOpen);
-            Plugin.Click(dialog.Buttons.First(b => (string)b.Tag == "ok"));
+            Game.Choose(Game.OpenLevel(page, levelNo), "ok");
             return page;
         }
 
