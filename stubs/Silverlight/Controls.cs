@@ -131,11 +131,6 @@ namespace System.Windows.Controls
     {
         public bool IsEnabled { get; set; } = true;
         public bool IsTabStop { get; set; } = true;
-        public Brush Background { get; set; }
-        public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 11;
-        public FontFamily FontFamily { get; set; }
-        public FontWeight FontWeight { get; set; }
 
         protected internal virtual void OnKeyDown(KeyEventArgs e)
         {
@@ -346,6 +341,5 @@ namespace System.Windows.Shapes
     public class Rectangle : FrameworkElement
     {
         public Brush Fill { get; set; }
-        public Brush Stroke { get; set; }
     }
 }

@@ -229,11 +229,6 @@ namespace System.Windows
             if (Startup != null) Startup(this, new StartupEventArgs() { InitParams = initParams });
         }
 
-        internal void RaiseExit()
-        {
-            if (Exit != null) Exit(this, EventArgs.Empty);
-        }
-
         internal bool RaiseUnhandledException(Exception exception)
         {
             ApplicationUnhandledExceptionEventArgs args = new ApplicationUnhandledExceptionEventArgs() { ExceptionObject = exception };
@@ -396,7 +391,6 @@ namespace System.Windows
     {
         public double Value { get; private set; }
         public GridUnitType GridUnitType { get; private set; }
-        public static GridLength Auto { get { return new GridLength(1, GridUnitType.Auto); } }
 
         public GridLength(double pixels) : this(pixels, GridUnitType.Pixel)
         {
@@ -413,7 +407,6 @@ namespace System.Windows
     {
         public bool HasTimeSpan { get; private set; }
         public TimeSpan TimeSpan { get; private set; }
-        public static Duration Automatic { get { return new Duration(); } }
 
         public Duration(TimeSpan timeSpan) : this()
         {
