@@ -31,7 +31,8 @@ namespace Sand.Tests
         /// </summary>
         public static MainPage Start(string user = null, string storageFile = null, int port = 0)
         {
-            Plugin.Source = new System.Uri("http://127.0.0.1:" + (port == 0 ? DeadPort : port) + "/ClientBin/Sand.xap");
+            string site = "http://127.0.0.1:" + (port == 0 ? DeadPort : port) + "/";
+            Plugin.Source = new System.Uri(site + "ClientBin/Sand.xap");
             Plugin.StorageFile = storageFile ?? Path.GetTempFileName();
             if (storageFile == null) File.Delete(Plugin.StorageFile);
             Dictionary<string, string> initParams = new Dictionary<string, string>();
@@ -39,7 +40,7 @@ namespace Sand.Tests
             if (Application.Current != null)
             {
                 // Common's static constructor reads the site from the first application only.
-                Common.WebsiteURL = "http://127.0.0.1:" + (port == 0 ? DeadPort : port) + "/";
+                Common.WebsiteURL = site;
                 Common.Username = string.Empty;
                 Common.ShowFPS = false;
                 Common.IsPaused = false;
@@ -77,6 +78,13 @@ namespace Sand.Tests
         public static void Choose(Liquid.Dialog dialog, string tag)
         {
             Plugin.Click(dialog.Buttons.Single(b => (string)b.Tag == tag));
+        }
+
+        /// <summary>After the fade out: the front page shows and the game's canvas is gone.</summary>
+        public static void AssertOnFrontPage(MainPage page)
+        {
+            Assert.Equal(Visibility.Visible, page.Find<System.Windows.Controls.Canvas>("GameFront").Visibility);
+            Assert.Equal(Visibility.Collapsed, page.Find<System.Windows.Controls.Canvas>("GameCanvas").Visibility);
         }
 
         public static T Find<T>(this MainPage page, string name)

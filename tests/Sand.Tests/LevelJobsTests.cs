@@ -80,8 +80,7 @@ namespace Sand.Tests
             Assert.True(preGame.IsOpen);
             Game.Choose(preGame, "quit");
             Game.Frames(40);
-            Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
-            Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
+            Game.AssertOnFrontPage(page);
         }
 
         [Fact]
@@ -142,8 +141,7 @@ namespace Sand.Tests
 
             Game.Choose(page.Find<Dialog>("preGameDialog"), "quit");
             Game.Frames(40);
-            Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
-            Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
+            Game.AssertOnFrontPage(page);
         }
 
         [Fact]
@@ -226,8 +224,7 @@ namespace Sand.Tests
             Assert.Equal("Please login to save your scores.", Text(page, "gameCompleteTextLine3"));
             Game.Choose(gameComplete, "ok");
             Game.Frames(40);
-            Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
-            Assert.Equal(Visibility.Collapsed, page.Find<Canvas>("GameCanvas").Visibility);
+            Game.AssertOnFrontPage(page);
         }
 
         [Fact]

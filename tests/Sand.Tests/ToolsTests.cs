@@ -223,7 +223,7 @@ namespace Sand.Tests
             Plugin.Click(page.Find<Button>("quitGame"));
             Assert.False(page.Find<Dialog>("gameMenuDialog").IsOpen);
             Game.FramesUntil(() => page.Find<Canvas>("GameCanvas").Visibility == Visibility.Collapsed, 120);
-            Assert.Equal(Visibility.Visible, page.Find<Canvas>("GameFront").Visibility);
+            Game.AssertOnFrontPage(page);
         }
 
         [Fact]
