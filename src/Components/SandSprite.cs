@@ -219,10 +219,10 @@ namespace Sand.Components
       this.UpdateFinalLine(_particles.Length - 2, background, mask, platform);
 
       // Each pass covers 16 rows, from the bottom upward, using a fixed mix of
-      // UpdateLine1/2/3/4/X, so neighbouring rows spread sideways by different amounts. Only the
-      // last row of a pass is guarded against a negative index, so the other 15 offsets need rows
-      // to exist. Because rows are processed bottom-up and a grain always moves into row lineNo +
-      // 1, which has already been processed this frame, a grain moves at most one row per Update.
+      // UpdateLine1/2/3/4/X, so neighbouring rows spread sideways by different amounts. The last
+      // pass can reach above row 0; each UpdateLine skips a negative row. Because rows are
+      // processed bottom-up and a grain always moves into row lineNo + 1, which has already been
+      // processed this frame, a grain moves at most one row per Update.
       for (i = _particles.Length - 3; i >= 0; i -= 16)
       {
         this.UpdateLine1(i, background, mask, platform);
@@ -263,6 +263,11 @@ namespace Sand.Components
     /// <param name="platformColor">Platform color.</param>
     private void UpdateLine1(int lineNo, int background, int maskColor, int platformColor)
     {
+      if (lineNo < 0)
+      {
+        return;
+      }
+
       int i;
       int tempColor;
       int index2;
@@ -468,6 +473,11 @@ namespace Sand.Components
     /// <param name="platformColor">Platform color.</param>
     private void UpdateLine2(int lineNo, int background, int maskColor, int platformColor)
     {
+      if (lineNo < 0)
+      {
+        return;
+      }
+
       int i;
       int tempColor;
       int index2;
@@ -644,6 +654,11 @@ namespace Sand.Components
     /// <param name="platformColor">Platform color.</param>
     private void UpdateLine3(int lineNo, int background, int maskColor, int platformColor)
     {
+      if (lineNo < 0)
+      {
+        return;
+      }
+
       int i;
       int tempColor;
       int index2;
@@ -780,6 +795,11 @@ namespace Sand.Components
     /// <param name="platformColor">Platform color.</param>
     private void UpdateLine4(int lineNo, int background, int maskColor, int platformColor)
     {
+      if (lineNo < 0)
+      {
+        return;
+      }
+
       int i;
       int tempColor;
       int index2;
@@ -850,6 +870,11 @@ namespace Sand.Components
     /// <param name="platformColor">Platform color.</param>
     private void UpdateLineX(int lineNo, int background, int maskColor, int platformColor)
     {
+      if (lineNo < 0)
+      {
+        return;
+      }
+
       int i;
       int tempColor;
       int index2;

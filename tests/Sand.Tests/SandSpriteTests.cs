@@ -42,7 +42,7 @@ namespace Sand.Tests
             return unchecked((int)0xFF000000) | (c << 8);
         }
 
-        // Heights of 17 (or 18) rows keep every row index Update visits inside the sprite.
+        // 17 rows: the drawn scene and free rows below it.
         private static SandSprite Scene(params string[] rows)
         {
             SandSprite sand = new SandSprite(rows[0].Length, 17);
@@ -104,6 +104,20 @@ namespace Sand.Tests
             }
             Assert.Equal(new[] { (5, 9) }, Find(sand, 'a'));
             Assert.Equal(Wall, At(sand, 5, 10));
+        }
+
+        [Fact]
+        public void UpdateSkipsRowsAboveTheTopInItsLastPass()
+        {
+            // With 480 rows the last 16-row pass starts at row 13, so it reaches up to row -2.
+            SandSprite sand = new SandSprite(40, 480);
+            sand.Setup(0, Colors.Green);
+            sand.BlitAndStore(0, 0, Draw("........................................", ".....a.................................."),
+                Sprite.BitmapMaskColor, Sprite.NonMaskColor);
+
+            sand.Update(sand);
+
+            Assert.Equal(new[] { (5, 2) }, Find(sand, 'a'));
         }
 
         [Fact]
