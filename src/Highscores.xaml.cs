@@ -54,11 +54,13 @@ namespace Sand
 		/// </summary>
 		public void Build( List<Components.Highscore> scores )
 		{
-			// clear any existing content
+			// clear any existing content, row and column definitions included
 			Header.Children.Clear();
-			// Rows are cleared but column and row definitions are kept, so each rebuild appends
-			// more definitions to both grids.
+			Header.RowDefinitions.Clear();
+			Header.ColumnDefinitions.Clear();
 			Items.Children.Clear();
+			Items.RowDefinitions.Clear();
+			Items.ColumnDefinitions.Clear();
 			_storyboards.Clear();
 
 			// process each cell
@@ -154,7 +156,7 @@ namespace Sand
 			if ( x == 1 )
 				textBlock.TextAlignment = TextAlignment.Center;
 
-			// Starts invisible; the animation built below would fade it to half opacity.
+			// Starts invisible; the animation built below fades it to half opacity.
 			border.Opacity = 0;
 			border.BorderThickness = borderThickness;
 			border.BorderBrush = new SolidColorBrush( Color.FromArgb( 255, 255, 255, 255 ) );
@@ -168,7 +170,8 @@ namespace Sand
 			Grid.SetColumn( textBlock, x );
 			Grid.SetRow( textBlock, y );
 
-			// and add to the grid
+			// and add to the grid, the background under the text
+			( header ? Header : Items ).Children.Add( border );
 			if ( header == true )
 				Header.Children.Add( textBlock );
 			else
@@ -180,6 +183,10 @@ namespace Sand
 			da.To = 0.5f;
 			Storyboard.SetTarget( da, border );
 			Storyboard.SetTargetProperty( da, new PropertyPath( "(UIElement.Opacity)" ) );
+			Storyboard storyboard = new Storyboard();
+			storyboard.Children.Add( da );
+			_storyboards.Add( storyboard );
+			storyboard.Begin();
 
 			// highlight the foreground if we have to
 			if ( selected == true )

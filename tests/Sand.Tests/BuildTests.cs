@@ -23,18 +23,18 @@ namespace Sand.Tests
 
             table.Build(scores);
 
-            Grid items = (Grid)table.FindName("Items");
-            Assert.Equal(30, items.Children.Count);
+            List<TextBlock> items = ((Grid)table.FindName("Items")).Children.OfType<TextBlock>().ToList();
+            Assert.Equal(30, items.Count);
             for (int row = 0; row < 10; row++)
             {
-                TextBlock rank = (TextBlock)items.Children[row * 3];
-                TextBlock name = (TextBlock)items.Children[row * 3 + 1];
+                TextBlock rank = items[row * 3];
+                TextBlock name = items[row * 3 + 1];
                 Assert.Equal((row + 1).ToString(), rank.Text);
                 Assert.Equal(scores[row].Username, name.Text);
-                Assert.Equal((1000 - row).ToString().PadLeft(8, '0'), ((TextBlock)items.Children[row * 3 + 2]).Text);
+                Assert.Equal((1000 - row).ToString().PadLeft(8, '0'), items[row * 3 + 2].Text);
                 Assert.Equal(name.Text == "bob" ? FontWeights.Bold : FontWeights.Normal, name.FontWeight);
             }
-            Assert.Equal(3, ((Grid)table.FindName("Header")).Children.Count);
+            Assert.Equal(3, ((Grid)table.FindName("Header")).Children.OfType<TextBlock>().Count());
         }
 
         [Fact]

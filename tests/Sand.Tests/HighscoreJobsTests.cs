@@ -69,7 +69,11 @@ namespace Sand.Tests
             page = Game.Start("alice", null, _port);
             Game.FramesUntil(() => page.Find<Border>("highscoresTableContainer").Child != null);
 
-            Assert.Equal(new[] { "1", "carol", "00000400" }, Rows(page).Children.Cast<TextBlock>().Select(t => t.Text));
+            Assert.Equal(new[] { "1", "carol", "00000400" }, Rows(page).Children.OfType<TextBlock>().Select(t => t.Text));
+            // Each cell's background fades in under its text.
+            Game.Frames(70);
+            Assert.Equal(new[] { 0.5, 0.5, 0.5 }, Rows(page).Children.OfType<Border>().Select(b => b.Opacity));
+            Assert.IsType<Border>(Rows(page).Children[0]);
         }
 
         [Fact]
@@ -97,8 +101,8 @@ namespace Sand.Tests
 
             Assert.True(score > 0);
             Assert.StartsWith("Your score has been submitted!", page.Find<TextBlock>("levelFailedTextLine3").Text);
-            Game.FramesUntil(() => Rows(page).Children.Count == 3);
-            Assert.Equal("alice", ((TextBlock)Rows(page).Children[1]).Text);
+            Game.FramesUntil(() => Rows(page).Children.Count == 6);
+            Assert.Equal("alice", Rows(page).Children.OfType<TextBlock>().ElementAt(1).Text);
             Assert.Equal(new[] { "alice " + score }, Totals());
 
             Game.Choose(page.Find<Dialog>("levelFailedDialog"), "retry");
