@@ -1496,9 +1496,12 @@ namespace Sand
             }
 
             alltimeBestScore.Inlines.Clear();
-            alltimeBestScore.Inlines.Add(new Run() { Text = _highscores[HighscoreType.LevelBest][index].FormatScore(6), FontWeight = FontWeights.Bold });
-            alltimeBestScore.Inlines.Add(new Run() { Text = " by ", FontWeight = FontWeights.Normal });
-            alltimeBestScore.Inlines.Add(new Run() { Text = _highscores[HighscoreType.LevelBest][index].Username, FontWeight = FontWeights.Bold });
+            if (index < _highscores[HighscoreType.LevelBest].Count)
+            {
+                alltimeBestScore.Inlines.Add(new Run() { Text = _highscores[HighscoreType.LevelBest][index].FormatScore(6), FontWeight = FontWeights.Bold });
+                alltimeBestScore.Inlines.Add(new Run() { Text = " by ", FontWeight = FontWeights.Normal });
+                alltimeBestScore.Inlines.Add(new Run() { Text = _highscores[HighscoreType.LevelBest][index].Username, FontWeight = FontWeights.Bold });
+            }
         }
 
         private void beginNow_Click(object sender, RoutedEventArgs e)

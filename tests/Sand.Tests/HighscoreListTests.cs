@@ -1,7 +1,8 @@
-// Tests of MainPage.EndGetHighscores: the service's answer read into its list, the table drawn.
+// Tests of MainPage.EndGetHighscores: the service's answer read into its list, the table drawn, a level opened on a short list.
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using Liquid;
 using Liquid.Components;
 using Sand.Components;
 using Xunit;
@@ -39,6 +40,19 @@ namespace Sand.Tests
             Assert.Equal(new[] { "ann", "bob" }, lists[HighscoreType.BestOfTotal].Select(h => h.Username));
             Assert.IsType<Highscores>(container.Child);
             Assert.Equal(Visibility.Visible, container.Visibility);
+        }
+
+        [Fact]
+        public void ALevelOpensWhenTheSiteListsNoBestForIt()
+        {
+            MainPage page = Game.Start();
+            typeof(MainPage).GetMethod("EndGetHighscores", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(page, new object[] { new HttpResponseCompleteEventArgs("<scores></scores>", HighscoreType.LevelBest) });
+
+            Game.OpenLevel(page, 1);
+
+            Assert.Single(page.Find<Canvas>("LevelContainer").Children.OfType<Level>());
+            Assert.Equal("", page.Find<TextBlock>("alltimeBestScore").Text);
         }
     }
 }
