@@ -189,6 +189,7 @@ namespace Sand.Components
                 image.SetSource(stream);
 
                 _background.Source = new WriteableBitmap(image);
+                stream.Close();
             }
         }        
 
@@ -1575,7 +1576,7 @@ namespace Sand.Components
                 // 60000 and 90000 units.
                 _levelTimer--;
 
-                if (_levelTimer <= 0)
+                if (_levelTimer <= 0 && !IsFinished)
                 {
                     LevelFinished();
                 }

@@ -247,6 +247,7 @@ namespace Sand.Components
                 source.SetSource(stream);
 
                 _imageBitmap = new WriteableBitmap(source);
+                stream.Close();
 
                 Image = new Image();
                 Image.Source = _imageBitmap;
@@ -260,6 +261,7 @@ namespace Sand.Components
                 source.SetSource(stream);
 
                 _underlayBitmap = new WriteableBitmap(source);
+                stream.Close();
 
                 Underlay = new Image();
                 Underlay.Source = _underlayBitmap;
@@ -304,10 +306,10 @@ namespace Sand.Components
             Stream stream = App.GetResourceStream(new Uri(_visualURL, UriKind.Relative)).Stream;
             source.SetSource(stream);
 
-            _imageBitmap = new WriteableBitmap(source);
-
+            // The preview's own copy, so eroding the platform's image leaves it alone.
             Image img = new Image();
-            img.Source = _imageBitmap;
+            img.Source = new WriteableBitmap(source);
+            stream.Close();
             img.Stretch = Stretch.None;
 
             Preview.Background = Application.Current.Resources["RangerBorderGreen"] as Brush;

@@ -159,6 +159,7 @@ namespace Sand.Components
             img.SetSource(imageStream);
 
             Bitmap = new WriteableBitmap(img);
+            imageStream.Close();
 
             X = 0;
             Y = 0;
