@@ -45,7 +45,12 @@ namespace Sand.Tests
         // 17 rows: the drawn scene and free rows below it.
         private static SandSprite Scene(params string[] rows)
         {
-            SandSprite sand = new SandSprite(rows[0].Length, 17);
+            return Scene(17, rows);
+        }
+
+        private static SandSprite Scene(int height, params string[] rows)
+        {
+            SandSprite sand = new SandSprite(rows[0].Length, height);
             sand.Setup(0, Colors.Green);
             sand.BlitAndStore(0, 0, Draw(rows), Sprite.BitmapMaskColor, Sprite.NonMaskColor);
             return sand;
@@ -110,10 +115,7 @@ namespace Sand.Tests
         public void UpdateSkipsRowsAboveTheTopInItsLastPass()
         {
             // With 480 rows the last 16-row pass starts at row 13, so it reaches up to row -2.
-            SandSprite sand = new SandSprite(40, 480);
-            sand.Setup(0, Colors.Green);
-            sand.BlitAndStore(0, 0, Draw("........................................", ".....a.................................."),
-                Sprite.BitmapMaskColor, Sprite.NonMaskColor);
+            SandSprite sand = Scene(480, "........................................", ".....a..................................");
 
             sand.Update(sand);
 
