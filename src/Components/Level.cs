@@ -48,33 +48,33 @@ namespace Sand.Components
         public bool IsFinished { get; set; }
 
         /// <summary>
-        /// Whole seconds of MicrosecondsTillGameStart; 2083 gives 2.
+        /// Whole seconds of MillisecondsTillGameStart; 2083 gives 2.
         /// </summary>
-        public int SecondsTillGameStart { get { return MicrosecondsTillGameStart / 1000; } }
+        public int SecondsTillGameStart { get { return MillisecondsTillGameStart / 1000; } }
         /// <summary>
         /// Hundredths left after the whole seconds. For 125 ticks: 2083 - 2000 = 83, and 83 / 10 =
         /// 8.
         /// </summary>
-        public int RemainderTillGameStart { get { return (MicrosecondsTillGameStart - (SecondsTillGameStart * 1000)) / 10; } }
+        public int RemainderTillGameStart { get { return (MillisecondsTillGameStart - (SecondsTillGameStart * 1000)) / 10; } }
 
         /// <summary>
-        /// Converts ticks to display units at 60 ticks per second (factor 1/0.060, about 16.67).
+        /// Converts ticks to milliseconds at 60 ticks per second (factor 1/0.060, about 16.67).
         /// For example, 600 ticks gives 10000 and 125 ticks gives (int)2083.33 = 2083. The cast
         /// truncates.
         /// </summary>
-        public int MicrosecondsTillGameStart { get { return (int)(TicksTillGameStart * (1 / 0.060)); } }
+        public int MillisecondsTillGameStart { get { return (int)(TicksTillGameStart * (1 / 0.060)); } }
 
-        public int SecondsTillGameEnd { get { return MicrosecondsTillGameEnd / 1000; } }
+        public int SecondsTillGameEnd { get { return MillisecondsTillGameEnd / 1000; } }
         /// <summary>
         /// Hundredths after whole seconds, computed the same way as RemainderTillGameStart.
         /// </summary>
-        public int RemainderTillGameEnd { get { return (MicrosecondsTillGameEnd - (SecondsTillGameEnd * 1000)) / 10; } }
+        public int RemainderTillGameEnd { get { return (MillisecondsTillGameEnd - (SecondsTillGameEnd * 1000)) / 10; } }
 
         /// <summary>
-        /// Same conversion as MicrosecondsTillGameStart, applied to the level timer. For example,
+        /// Same conversion as MillisecondsTillGameStart, applied to the level timer. For example,
         /// 3600 ticks gives 60000.
         /// </summary>
-        public int MicrosecondsTillGameEnd { get { return (int)(_levelTimer * (1 / 0.060)); } }
+        public int MillisecondsTillGameEnd { get { return (int)(_levelTimer * (1 / 0.060)); } }
 
         public int StartSandCount { get; set; }
         public int ReleasedSand { get; set; }
@@ -322,10 +322,10 @@ namespace Sand.Components
         /// </summary>
         private void SetupLevel(int levelNo)
         {
-            // The timer is secondsPerMinute * minutesPerLevel ticks: 60 * 60 = 3600 by default, or
+            // The timer is ticksPerSecond * secondsPerLevel ticks: 60 * 60 = 3600 by default, or
             // 60 * 90 = 5400 for level 9.
-            int secondsPerMinute = 60;
-            int minutesPerLevel = 60;
+            int ticksPerSecond = 60;
+            int secondsPerLevel = 60;
 
             AvailableTools = new Dictionary<ComponentType, int>();
 
@@ -592,7 +592,7 @@ namespace Sand.Components
                     _platforms[3].IsDestructable = false;
 
                     // Only level 9 gets a longer timer: 5400 ticks instead of 3600.
-                    minutesPerLevel = 90;
+                    secondsPerLevel = 90;
                     
                     break;
 
@@ -822,7 +822,7 @@ namespace Sand.Components
                     break;
             }
 
-            _levelTimer = secondsPerMinute * minutesPerLevel;
+            _levelTimer = ticksPerSecond * secondsPerLevel;
         }
 
         /// <summary>
@@ -1572,8 +1572,8 @@ namespace Sand.Components
                 _lastNonCollectedSandCount = UncollectedSand;
 
                 // One tick of level time. SetupLevel starts it at 3600 ticks (5400 on level 9).
-                // With the 60-ticks-per-second scale used by MicrosecondsTillGameEnd, that is
-                // 60000 and 90000 units.
+                // With the 60-ticks-per-second scale used by MillisecondsTillGameEnd, that is
+                // 60000 and 90000 milliseconds.
                 _levelTimer--;
 
                 if (_levelTimer <= 0 && !IsFinished)

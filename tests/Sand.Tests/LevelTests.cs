@@ -54,18 +54,18 @@ namespace Sand.Tests
 
             // 125 ticks are 2083 ms (truncated): 2 seconds and 8 hundredths.
             level.TicksTillGameStart = 125;
-            Assert.Equal(2083, level.MicrosecondsTillGameStart);
+            Assert.Equal(2083, level.MillisecondsTillGameStart);
             Assert.Equal(2, level.SecondsTillGameStart);
             Assert.Equal(8, level.RemainderTillGameStart);
 
             Assert.Equal(3600, level.LevelTimer);
-            Assert.Equal(60000, level.MicrosecondsTillGameEnd);
+            Assert.Equal(60000, level.MillisecondsTillGameEnd);
             Assert.Equal(60, level.SecondsTillGameEnd);
             Assert.Equal(0, level.RemainderTillGameEnd);
 
             // 100 ticks are 1666 ms: 1 second and 66 hundredths.
             level.LevelTimer = 100;
-            Assert.Equal(1666, level.MicrosecondsTillGameEnd);
+            Assert.Equal(1666, level.MillisecondsTillGameEnd);
             Assert.Equal(1, level.SecondsTillGameEnd);
             Assert.Equal(66, level.RemainderTillGameEnd);
         }
