@@ -1214,7 +1214,7 @@ namespace Sand
                 _currentLevelNo += 1;
             }
 
-            if (_currentLevelNo <= 15)
+            if (_currentLevelNo <= Common.LastLevel)
             {
                 Setup();
                 preGameDialog.ShowAsModal();
@@ -1403,7 +1403,7 @@ namespace Sand
 
                 CreateDialogButton(levelCompleteDialog, "RETRY LEVEL", "retry");
 
-                if (_currentLevelNo < 15)
+                if (_currentLevelNo < Common.LastLevel)
                 {
                     CreateDialogButton(levelCompleteDialog, "NEXT LEVEL", "ok");
                 }
@@ -1556,7 +1556,7 @@ namespace Sand
                 // Only one button for each level.
                 levelNo = int.Parse(btn.Name.Replace("LevelSelect_", string.Empty));
 
-                if (levelNo <= 15)
+                if (levelNo <= Common.LastLevel)
                 {
                     lvlItem = (LevelSelectItem)btn.Content;
                 }
@@ -1811,7 +1811,7 @@ namespace Sand
 
             _currentLevelNo = int.Parse(levelNo);
 
-            if (_currentLevelNo > 15)
+            if (_currentLevelNo > Common.LastLevel)
             {
                 levelSelect.Visibility = Visibility.Collapsed;
                 Common.PlaySound("click1.mp3");   
@@ -1845,7 +1845,7 @@ namespace Sand
                 // Only one button for each level.
                 levelNo = int.Parse(btn.Name.Replace("LevelSelect_", string.Empty));
 
-                if (levelNo <= 15)
+                if (levelNo <= Common.LastLevel)
                 {
                     unlocked = StorageHandler.Get("LevelSelect_" + (levelNo-1).ToString());
 
