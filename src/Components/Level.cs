@@ -281,7 +281,7 @@ namespace Sand.Components
             
             // Release amount is 5000 plus a multiple of 3 from 0 to 2997, so 5000 to 7997. Colour
             // code 1 is used for every demo colour.
-            SandSource source = new SandSource(5000 + Common.Random.Next(1000) * 3, demopipe, 16, sandSprite.GetDistinctColors(), 0, 1);
+            SandSource source = new SandSource(5000 + Common.Random.Next(1000) * 3, demopipe, 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode);
             _sandSources.Add(source);
 
             _nextDemoPipe++;
@@ -840,63 +840,63 @@ namespace Sand.Components
                 case 1:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 2:
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(9000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(9000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(9000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(9000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     break;
 
                 case 3:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 4:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(21000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(21000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 5:
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(7000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(7000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     sandSprite = new Sprite("Sand;component/images/blue-sand.png");
-                    _sandSources.Add(new SandSource(7000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 4));
+                    _sandSources.Add(new SandSource(7000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformBlueCode));
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(7000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(7000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     break;
 
                 case 6:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
                     // The second source gets a 150 start delay. It is inactive until then, which
                     // also holds off the settle test in Update.
-                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 7:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(15000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     break;
 
@@ -905,93 +905,93 @@ namespace Sand.Components
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
                     // Source order here does not follow platform order. IsSuccess only sums
                     // sources, so the order matters only for matching _sandSources indexes.
-                    _sandSources.Add(new SandSource(4000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(4000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(4000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(4000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
                     // This source has a 500 start delay and releases twice the amount of the other
                     // four.
-                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 500, 1));
+                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 500, Sprite.PlatformDefaultCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(4000, _platforms[4], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(4000, _platforms[4], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(4000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(4000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     break;
 
                 case 9:
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(8000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(8000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(8000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     break;
 
                 case 10:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 11:
 
                     sandSprite = new Sprite("Sand;component/images/sand-white.png");
-                    _sandSources.Add(new SandSource(14000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 6));
+                    _sandSources.Add(new SandSource(14000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformWhiteCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand-black.png");
-                    _sandSources.Add(new SandSource(13600, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 5));
+                    _sandSources.Add(new SandSource(13600, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformBlackCode));
 
                     break;
 
                 case 12:
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformDefaultCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand.png");
-                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, 1));
+                    _sandSources.Add(new SandSource(12000, _platforms[1], 16, sandSprite.GetDistinctColors(), 150, Sprite.PlatformDefaultCode));
 
                     break;
 
                 case 13:
                     
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(9000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(9000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(9000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(9000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     break;
 
                 case 14:
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(8000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(8000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
                     sandSprite = new Sprite("Sand;component/images/red-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, 2));
+                    _sandSources.Add(new SandSource(8000, _platforms[2], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformRedCode));
 
                     sandSprite = new Sprite("Sand;component/images/green-sand.png");
-                    _sandSources.Add(new SandSource(8000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, 3));
+                    _sandSources.Add(new SandSource(8000, _platforms[3], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformGreenCode));
 
 
                     break;
@@ -999,10 +999,10 @@ namespace Sand.Components
                 case 15:
 
                     sandSprite = new Sprite("Sand;component/images/sand-black.png");
-                    _sandSources.Add(new SandSource(10000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, 5));
+                    _sandSources.Add(new SandSource(10000, _platforms[0], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformBlackCode));
 
                     sandSprite = new Sprite("Sand;component/images/sand-white.png");
-                    _sandSources.Add(new SandSource(10000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, 6));
+                    _sandSources.Add(new SandSource(10000, _platforms[1], 16, sandSprite.GetDistinctColors(), 0, Sprite.PlatformWhiteCode));
 
 
                     break;

@@ -1283,31 +1283,31 @@ namespace Sand.Components
             {
               // Fill colours map to platform ids 1..7. These are the ids later counted in
               // FullParticles, whose 10 entries they fit.
-              this.PlatformSprite.Bitmap.Pixels[index2] = 1;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformDefaultCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillRedColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 2;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformRedCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillGreenColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 3;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformGreenCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillBlueColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 4;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformBlueCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillBlackColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 5;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformBlackCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillWhiteColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 6;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformWhiteCode;
             }
             else if (sprite.Bitmap.Pixels[index] == fillMagentaColor)
             {
-              this.PlatformSprite.Bitmap.Pixels[index2] = 7;
+              this.PlatformSprite.Bitmap.Pixels[index2] = Sprite.PlatformMagentaCode;
             }
             else
             {
