@@ -219,7 +219,7 @@ namespace Sand
                 {
                     Platform pc;
 
-                    Point pt = element.TransformToVisual((UIElement)LayoutRoot).Transform(new Point());
+                    Point pt = element.TransformToVisual(LayoutRoot).Transform(new Point());
 
                     pc = new Platform(new WriteableBitmap(element, new ScaleTransform
                     {
@@ -581,7 +581,7 @@ namespace Sand
                     if (_toPlace != null)
                     {
                         _toPlace.Visibility = Visibility.Visible;
-                        _toPlace.Preview.Margin = new Thickness(p.X - 0, p.Y - 0, 0, 0);
+                        _toPlace.Preview.Margin = new Thickness(p.X, p.Y, 0, 0);
                         _toPlace.Preview.IsHitTestVisible = false;
 
                         _canPlace = CanItemBePlacedInGrid(_toBuild, gridX, gridY);
@@ -1347,7 +1347,7 @@ namespace Sand
 
             Common.DisableInteraction = true;
 
-            double percentage = Math.Round((((double)_level.FinishTotalCollected / (double)_level.FinishTotalReleased) * 100), 2);
+            double percentage = Math.Round((((double)_level.FinishTotalCollected / _level.FinishTotalReleased) * 100), 2);
 
             TextBlock tb;
 

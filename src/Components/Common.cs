@@ -146,8 +146,7 @@ namespace Sand.Components
                 Image img = new Image()
                 {
                     Source = new BitmapImage(
-                        new Uri(baseImageURL + c.ToString() + ".png", UriKind.Relative))
-                        as ImageSource,
+                        new Uri(baseImageURL + c.ToString() + ".png", UriKind.Relative)),
                     Stretch = System.Windows.Media.Stretch.None,
                     RenderTransform = textTransform,
                     RenderTransformOrigin = new Point(0.5, 0.5)
@@ -188,7 +187,7 @@ namespace Sand.Components
         public static void sound_MediaEnded(object sender, RoutedEventArgs e)
         {
             MediaElement media = (MediaElement)sender;
-            SoundsCanvas.Children.Remove((MediaElement)sender);
+            SoundsCanvas.Children.Remove(media);
         }
 
         public static void Debug(object obj)

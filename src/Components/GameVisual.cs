@@ -425,7 +425,7 @@ namespace Sand.Components
                     _shadow = new Image()
                     {
                         Source = new BitmapImage(new Uri(
-                            this.ShadowImage, UriKind.Relative)) as ImageSource,
+                            this.ShadowImage, UriKind.Relative)),
                         Stretch = System.Windows.Media.Stretch.None,
                         Opacity = opacity
                     };
@@ -616,7 +616,7 @@ namespace Sand.Components
             BitmapImage bitmap = new BitmapImage(new Uri(image, UriKind.Relative));
             Image img1 = new Image()
             {
-                Source = bitmap as ImageSource,
+                Source = bitmap,
                 Stretch = System.Windows.Media.Stretch.None,
                 Visibility = visible
             };

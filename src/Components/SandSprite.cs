@@ -273,15 +273,12 @@ namespace Sand.Components
       int index2;
       int index3;
       int lineNo2 = lineNo + 1;
-      int lineNo3 = lineNo + 1;
       // randomCount is 0..3, so Count & randomCount is never above Count and is always a valid
       // Insert position. It places moved grains among the first four entries. For example, Count 6
       // on lineNo 5 gives 6 & 1 = 0, so the grain goes to the front.
       int randomCount = lineNo & 3;
       List<int> line1 = _particles[lineNo];
-      List<int> line2;
-      List<int> line3;
-      line2 = line3 = _particles[lineNo2];
+      List<int> line2 = _particles[lineNo2];
       // With 255 as the mask, Count & 255 equals Count while the list holds fewer than 256
       // entries, so the grain is appended. At 300 entries it wraps to 300 & 255 = 44.
       int random2 = 255;
@@ -483,12 +480,9 @@ namespace Sand.Components
       int index2;
       int index3;
       int lineNo2 = lineNo + 1;
-      int lineNo3 = lineNo + 1;
       int randomCount = lineNo & 3;
       List<int> line1 = _particles[lineNo];
-      List<int> line2;
-      List<int> line3;
-      line2 = line3 = _particles[lineNo2];
+      List<int> line2 = _particles[lineNo2];
       int random2 = 255;
 
       for (i = line1.Count - 1; i >= 0; i--)
@@ -664,12 +658,9 @@ namespace Sand.Components
       int index2;
       int index3;
       int lineNo2 = lineNo + 1;
-      int lineNo3 = lineNo + 1;
       int randomCount = lineNo & 3;
       List<int> line1 = _particles[lineNo];
-      List<int> line2;
-      List<int> line3;
-      line2 = line3 = _particles[lineNo2];
+      List<int> line2 = _particles[lineNo2];
       int random2 = 255;
 
       for (i = line1.Count - 1; i >= 0; i--)
@@ -805,12 +796,9 @@ namespace Sand.Components
       int index2;
       int index3;
       int lineNo2 = lineNo + 1;
-      int lineNo3 = lineNo + 1;
       int randomCount = lineNo & 3;
       List<int> line1 = _particles[lineNo];
-      List<int> line2;
-      List<int> line3;
-      line2 = line3 = _particles[lineNo2];
+      List<int> line2 = _particles[lineNo2];
       int random2 = 255;
 
       for (i = line1.Count - 1; i >= 0; i--)
@@ -880,12 +868,9 @@ namespace Sand.Components
       int index2;
       int index3;
       int lineNo2 = lineNo + 1;
-      int lineNo3 = lineNo + 1;
       int randomCount = lineNo & 3;
       List<int> line1 = _particles[lineNo];
-      List<int> line2;
-      List<int> line3;
-      line2 = line3 = _particles[lineNo2];
+      List<int> line2 = _particles[lineNo2];
       int random2 = 255;
 
       for (i = line1.Count - 1; i >= 0; i--)
