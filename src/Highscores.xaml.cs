@@ -20,7 +20,7 @@ namespace Sand
 		private SolidColorBrush _rowBackground;
 		private SolidColorBrush _altRowBackground;
 		private SolidColorBrush _headerForeground;
-		private SolidColorBrush _RowForeground;
+		private SolidColorBrush _rowForeground;
 		private SolidColorBrush _selectedForeground;
 
 		private int _currentCell;
@@ -37,7 +37,7 @@ namespace Sand
 			_rowBackground = new SolidColorBrush( Color.FromArgb( 255, 211, 209, 206 ) );
 			_altRowBackground = new SolidColorBrush( Color.FromArgb( 255, 233, 229, 225 ) );
 			_headerForeground = new SolidColorBrush( Color.FromArgb( 255, 64, 64, 80 ) );
-			_RowForeground = new SolidColorBrush( Color.FromArgb( 255, 32, 32, 32 ) );
+			_rowForeground = new SolidColorBrush( Color.FromArgb( 255, 32, 32, 32 ) );
 			_selectedForeground = new SolidColorBrush( Color.FromArgb( 255, 225, 83, 83 ) );
 			Built = false;
 		}
@@ -114,7 +114,7 @@ namespace Sand
 		public void AddRow( int rank, Components.Highscore score, Brush background )
 		{
 			// set the default foreground to the default color
-			SolidColorBrush foreground = _RowForeground;
+			SolidColorBrush foreground = _rowForeground;
 
 			// determine if this entry matches an entry we belong to
 			bool highlight = false;

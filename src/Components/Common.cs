@@ -80,13 +80,13 @@ namespace Sand.Components
             CurrentLevelScore = 0;
 
             string baseURL = string.Empty;
-            foreach (string str1 in Application.Current.Host.Source.AbsoluteUri.Split('/'))
+            foreach (string segment in Application.Current.Host.Source.AbsoluteUri.Split('/'))
             {
-                if (str1.ToLower() == "clientbin")
+                if (segment.ToLower() == "clientbin")
                 {
                     break;
                 }
-                baseURL = baseURL + str1 + "/";
+                baseURL = baseURL + segment + "/";
             }
             // Trimming and re-adding guarantees exactly one trailing slash.
             WebsiteURL = baseURL.TrimEnd('/') + "/";

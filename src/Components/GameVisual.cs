@@ -614,24 +614,24 @@ namespace Sand.Components
         public Image AddImage(string image, bool prepend, Visibility visible)
         {
             BitmapImage bitmap = new BitmapImage(new Uri(image, UriKind.Relative));
-            Image img1 = new Image()
+            Image img = new Image()
             {
                 Source = bitmap,
                 Stretch = System.Windows.Media.Stretch.None,
                 Visibility = visible
             };
 
-            img1.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(img1_ImageFailed);
-            img1.ImageOpened += new EventHandler<RoutedEventArgs>(bitmap_ImageOpened);
+            img.ImageFailed += new EventHandler<ExceptionRoutedEventArgs>(img_ImageFailed);
+            img.ImageOpened += new EventHandler<RoutedEventArgs>(bitmap_ImageOpened);
             if (!prepend)
             {
-                _main.Children.Add(img1);
+                _main.Children.Add(img);
             }
-            else { _main.Children.Insert(0, img1); }
-            return img1;
+            else { _main.Children.Insert(0, img); }
+            return img;
         }
 
-        void img1_ImageFailed(object sender, ExceptionRoutedEventArgs e)
+        void img_ImageFailed(object sender, ExceptionRoutedEventArgs e)
         {
         }
 

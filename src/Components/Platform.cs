@@ -318,7 +318,7 @@ namespace Sand.Components
             
         }
 
-        public void SetPreviwBacking(Brush brush)
+        public void SetPreviewBacking(Brush brush)
         {
             Preview.Background = brush;
         }
@@ -332,9 +332,9 @@ namespace Sand.Components
         public void Remove(int x, int y, Sprite pixels, int globalWidth)
         {
             /**
-             * The first alpha color to mask to
+             * The alpha color to mask to
              */
-            int mask1 = ((Sprite.BitmapMaskColor.A << 24) |
+            int mask = ((Sprite.BitmapMaskColor.A << 24) |
                             (Sprite.BitmapMaskColor.R << 16) |
                             (Sprite.BitmapMaskColor.G << 8) |
                             (Sprite.BitmapMaskColor.B & 0xFF));
@@ -360,7 +360,7 @@ namespace Sand.Components
                         index = y2 * pixels.Bitmap.PixelWidth + x2;
                         // Each stamp pixel that is not the mask colour sets the matching pixel to
                         // 0, transparent, in the image and any underlay, eroding the shape.
-                        if (pixels.Bitmap.Pixels[index] != mask1)
+                        if (pixels.Bitmap.Pixels[index] != mask)
                         {
                             int i = yy * Bitmap.PixelWidth + xx;
                             _imageBitmap.Pixels[i] = 0;
